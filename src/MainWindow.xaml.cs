@@ -1037,6 +1037,10 @@ namespace PanoramaServer
                         {
                             sendFinalResult(strMateThreadName, strPanoramaName);
                         }
+                        else if (cmdType == PACKAGE_COMMAND.COMMAND_STITCH_RESTART && bStartMateStitch)
+                        {
+                            restartPanorama(strMateThreadName);
+                        }
 
                         oldbufferdatalen = receiveNumber - PACKAGE_COMMAND_LEN;
 
@@ -2259,6 +2263,11 @@ namespace PanoramaServer
             if (tabControlMain.SelectedIndex != 1)
             {
                 tabControlMain.SelectedIndex = 1;
+            }
+
+            if (e.ClickCount == 2)
+            {
+                OpenImagePreviewer(((GFunction.ImageCell)((FrameworkElement)sender).DataContext).ImagePath);
             }
         }
 

@@ -219,9 +219,7 @@ namespace PanoramaServer
                         this.tlt.X = -(imageWidth - this.scrollviewerImageSelected.ActualWidth) / 2.0;
                     }
                 }
-                // This check lacks the zoom-out condition the horizontal one has, so the vertical
-                // edge snap also runs while zooming in.
-                if (imageHeight >= this.scrollviewerImageSelected.ActualHeight)
+                if (imageHeight >= this.scrollviewerImageSelected.ActualHeight && e.Delta < 0)
                 {
                     if (p.Y >= 0)//图片上侧侧边缘在父窗体内部  
                     {
