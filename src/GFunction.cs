@@ -22,7 +22,7 @@ namespace PanoramaServer
 		/// </summary>
 		static public BitmapImage GetBitmapImage(string imagePath, int fileLen, int piexHeight)
 		{
-			var binaryReader = new BinaryReader(File.Open(imagePath, FileMode.Open));
+			var binaryReader = new BinaryReader(File.OpenRead(imagePath));
 			var bytes = binaryReader.ReadBytes(fileLen);
 			binaryReader.Close();
 
@@ -92,7 +92,7 @@ namespace PanoramaServer
 				foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
 				{
 					string registryKeyPath = @"SYSTEM\CurrentControlSet\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\" + adapter.Id + @"\Connection";
-					string val = Registry.LocalMachine.OpenSubKey(registryKeyPath, false).GetValue("PnpInstanceID", "").ToString();
+					string val = Registry.LocalMachine.OpenSubKey(registryKeyPath, false)?.GetValue("PnpInstanceID", "").ToString() ?? "";
 					// Only adapters whose registry PnpInstanceID starts with "PCI" are considered.
 					// The first IPv4 address found is returned, and "" if there is none.
 					if (val.Length > 3 && val.Substring(0, 3) == "PCI")
@@ -138,7 +138,7 @@ namespace PanoramaServer
 							case EnumBarcodeFormat_2.BF2_POSTALCODE:
 								return "POSTALCODE";
 							case EnumBarcodeFormat_2.BF2_RM4SCC:
-								return "BF2_RM4SCC";
+								return "RM4SCC";
 							default:
 								return "";
 						}
@@ -238,50 +238,51 @@ namespace PanoramaServer
 			}
 
 			// Draws onto the bitmap passed in and returns that same instance.
-			Graphics g = Graphics.FromImage(bmp);
-			Brush brush = new SolidBrush(color);
-			Pen RedPen = new Pen(brush, LineWidth);
-			RedPen.DashStyle = ds;
-
-			// Labels count only the regions actually drawn, starting at 1, in the same order as
-			// BarcodeID.
-			int i = 1;
-			foreach (Point[] points in listPoints)
+			using (Graphics g = Graphics.FromImage(bmp))
+			using (Brush brush = new SolidBrush(color))
+			using (Pen RedPen = new Pen(brush, LineWidth))
+			using (Font font = new Font("Open Sans", 24, FontStyle.Bold, GraphicsUnit.Pixel, 0))
 			{
-				if (points != null && points.Length != 0)
+				RedPen.DashStyle = ds;
+
+				// Labels count only the regions actually drawn, starting at 1, in the same order as
+				// BarcodeID.
+				int i = 1;
+				foreach (Point[] points in listPoints)
 				{
-					int xMin = points[0].X;
-					int yMin = points[0].Y;
-					int xMax = points[0].X;
-					int yMax = points[0].Y;
-
-					// The first two points are appended so the drawn line closes the polygon. This
-					// means each non-empty array needs at least two points.
-					Point[] pt = new Point[points.Length + 2];
-					for (int j = 0; j < points.Length; j++)
+					if (points != null && points.Length != 0)
 					{
-						pt[j] = points[j];
+						int xMin = points[0].X;
+						int yMin = points[0].Y;
+						int xMax = points[0].X;
+						int yMax = points[0].Y;
 
-						xMin = Math.Min(xMin, pt[j].X);
-						yMin = Math.Min(yMin, pt[j].Y);
-						xMax = Math.Max(xMax, pt[j].X);
-						yMax = Math.Max(yMax, pt[j].Y);
+						// The first two points are appended so the drawn line closes the polygon. This
+						// means each non-empty array needs at least two points.
+						Point[] pt = new Point[points.Length + 2];
+						for (int j = 0; j < points.Length; j++)
+						{
+							pt[j] = points[j];
+
+							xMin = Math.Min(xMin, pt[j].X);
+							yMin = Math.Min(yMin, pt[j].Y);
+							xMax = Math.Max(xMax, pt[j].X);
+							yMax = Math.Max(yMax, pt[j].Y);
+						}
+						pt[points.Length] = points[0];
+						pt[points.Length + 1] = points[1];
+						g.DrawLines(RedPen, pt);
+
+						// Shifts the 24px label by half its size so it sits near the box centre. The
+						// centre uses integer division.
+						PointF pointF = new PointF((xMin + xMax) / 2 - 12, (yMin + yMax) / 2 - 12);
+						g.DrawString("" + i, font, Brushes.Red, pointF);
+
+						++i;
 					}
-					pt[points.Length] = points[0];
-					pt[points.Length + 1] = points[1];
-					g.DrawLines(RedPen, pt);
-
-					// Shifts the 24px label by half its size so it sits near the box centre. The
-					// centre uses integer division.
-					PointF pointF = new PointF((xMin + xMax) / 2 - 12, (yMin + yMax) / 2 - 12);
-					brush = new SolidBrush(Color.Red);
-					g.DrawString("" + i, new Font("Open Sans", 24, FontStyle.Bold, GraphicsUnit.Pixel, 0), brush, pointF);
-
-					++i;
 				}
 			}
 
-			g.Dispose();
 			return bmp;
 		}
 

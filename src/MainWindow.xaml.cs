@@ -543,12 +543,14 @@ namespace PanoramaServer
             }
             catch (Exception e)
             {
+                socketWatch.Close();
                 MessageBox.Show(this, e.Message, "Warning");
                 return false;
             }
 
             socketWatch.Listen(10);
 
+            bAcceptSocketThreadAbort = false;
             acceptSocketThread = new Thread(StartListen);
             acceptSocketThread.IsBackground = true;
             acceptSocketThread.Start(socketWatch);
@@ -574,18 +576,23 @@ namespace PanoramaServer
             }
 
 
+            Dictionary<string, StitchOpMetaData> metadatas;
             lock (dictMateThreadInfoLock)
             {
-                foreach (KeyValuePair<string, StitchOpMetaData> metadata in dictMateThreadInfo)
-                {
-                    metadata.Value.mbAbort = true;
-                    metadata.Value.mThreadHandler.Join();
-                }
+                metadatas = new Dictionary<string, StitchOpMetaData>(dictMateThreadInfo);
+            }
 
+            foreach (KeyValuePair<string, StitchOpMetaData> metadata in metadatas)
+            {
+                metadata.Value.mbAbort = true;
+                metadata.Value.mThreadHandler.Join();
+            }
+
+            lock (dictMateThreadInfoLock)
+            {
                 dictMateThreadInfo.Clear();
             }
             RefreshUI();
-            bAcceptSocketThreadAbort = false;
 
             lock (sign)
             {
@@ -714,7 +721,7 @@ namespace PanoramaServer
                 {
                     if (bfinish == true)
                     {
-                        return;
+                        waiting = true;
                     }
                 }
             }
@@ -940,15 +947,11 @@ namespace PanoramaServer
                             }
 
                         }
-                        catch (SocketException each)
+                        catch (SocketException)
                         {
-                            //10053: an establish connection was aborted by the software in your host on
-                            if (each.ErrorCode == 10054 || each.ErrorCode == 10053)
-                            {
-                                //timeout
-                                fininshInRecevie(strMateThreadName, bStartMateStitch);
-                                return;
-                            }
+                            //any socket error, such as 10054, 10053 (an establish connection was aborted by the software in your host on) or network down, ends the session
+                            fininshInRecevie(strMateThreadName, bStartMateStitch);
+                            return;
                         }
                     }
                     else
@@ -1148,8 +1151,6 @@ namespace PanoramaServer
                             {
                                 dictMateThreadInfo[strMateThreadName].mCurrentSavedFrameId = dictMateThreadInfo[strMateThreadName].mCurrentFrameId;
                                 Bitmap bmp = new Bitmap(memstream_);
-                                memstream_.Close();
-                                memstream_.Dispose();
 
                                 Rectangle rt = new Rectangle(0, 0, bmp.Width, bmp.Height);
 
@@ -1172,6 +1173,8 @@ namespace PanoramaServer
 
                                 bmp.UnlockBits(bmpdata);
                                 bmp.Dispose();
+                                memstream_.Close();
+                                memstream_.Dispose();
                             }
 
                         }
@@ -1302,7 +1305,7 @@ namespace PanoramaServer
             dictMateThreadInfo[strMateThreadName].mStitcherInner.StopPanoramaStitching();
             string outputPanoName = dictMateThreadInfo[strMateThreadName].mPanoramaPathName;
             dictMateThreadInfo[strMateThreadName].Reset(true);
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 try
                 {
@@ -1345,7 +1348,7 @@ namespace PanoramaServer
                 string strTempFilePath = dictMateThreadInfo[strMateThreadName].mTmpFrameFile + "tmp";
                 if (i < fileList.Length)
                 {
-                    File.Copy(fileList[i].FullName, strTempFilePath);
+                    File.Copy(fileList[i].FullName, strTempFilePath, true);
                 }
                 else
                 {
@@ -1353,7 +1356,7 @@ namespace PanoramaServer
                     {
                         if (File.Exists(dictMateThreadInfo[strMateThreadName].mTmpFrameFile))
                         {
-                            File.Copy(dictMateThreadInfo[strMateThreadName].mTmpFrameFile, strTempFilePath);
+                            File.Copy(dictMateThreadInfo[strMateThreadName].mTmpFrameFile, strTempFilePath, true);
                         }
                         else
                         {
@@ -1541,11 +1544,15 @@ namespace PanoramaServer
             {
                 if (mClientIPStringList.Count == 0)
                 {
+                    panoramaResult.panoramaImage.Dispose();
+                    scalebmp.Dispose();
                     return;
                 }
 
                 if (mClientIPStringList[mCurrentSelectedClientIndex] != curMetaThreadID)
                 {
+                    panoramaResult.panoramaImage.Dispose();
+                    scalebmp.Dispose();
                     return;
                 }
             }
@@ -1580,6 +1587,7 @@ namespace PanoramaServer
             }
 
             panoramaResult.panoramaImage.Dispose();
+            scalebmp.Dispose();
 
             GC.Collect();
         }
@@ -1820,11 +1828,13 @@ namespace PanoramaServer
             }
         }
 
+        Timer popupTimer;
+
         private void ShowPopupTips()
         {
             lastTime = DateTime.Now.Ticks;
             popupTips.Visibility = Visibility.Visible;
-            Timer timer = new Timer((state) =>
+            popupTimer = new Timer((state) =>
             {
                 popupTips.Dispatcher.BeginInvoke(new OneClosePopupDelegate(ClosePopup), popupTips);
             }, null, 2000, -1);
@@ -2205,7 +2215,7 @@ namespace PanoramaServer
 
         public void SavePanoramResult(string strPanoramaPath)
         {
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
 
                 try

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
+using System.Net;
 using Dynamsoft.Panorama;
 using Xunit;
 
@@ -14,6 +15,15 @@ namespace PanoramaServer.Tests
         {
             Assert.Equal(513, GFunction.bytesToInt(new byte[] { 0xFF, 0x01, 0x02, 0x00, 0x00 }, 1));
             Assert.Equal(-2, GFunction.bytesToInt(new byte[] { 0xFE, 0xFF, 0xFF, 0xFF }, 0));
+        }
+
+        [Fact]
+        public void LocalIPIsAnAddressOrEmptyEvenForAdaptersWithoutARegistryKey()
+        {
+            // Here no adapter has the Windows registry key, loopback included.
+            string ip = GFunction.GetLocalIP();
+            IPAddress address;
+            Assert.True(ip == "" || IPAddress.TryParse(ip, out address), ip);
         }
 
         [Fact]
