@@ -20,7 +20,7 @@ namespace PanoramaServer
 		/// the file. A height of zero or less keeps the full size, and a positive one scales the
 		/// width to keep the aspect ratio.
 		/// </summary>
-		static public BitmapImage GetBitmapImage(string imagePath, int fileLen, int piexHeight)
+		static public BitmapImage GetBitmapImage(string imagePath, int fileLen, int pixelHeight)
 		{
 			var binaryReader = new BinaryReader(File.OpenRead(imagePath));
 			var bytes = binaryReader.ReadBytes(fileLen);
@@ -30,9 +30,9 @@ namespace PanoramaServer
 			bmp.BeginInit();
 			bmp.CacheOption = BitmapCacheOption.OnLoad;
 			bmp.StreamSource = new MemoryStream(bytes);
-			if (piexHeight > 0)
+			if (pixelHeight > 0)
 			{
-				bmp.DecodePixelHeight = piexHeight;
+				bmp.DecodePixelHeight = pixelHeight;
 			}
 			bmp.EndInit();
 			return bmp;

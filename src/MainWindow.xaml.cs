@@ -212,7 +212,7 @@ namespace PanoramaServer
         }
 
         const int PACKAGE_COMMAND_LEN = 8;
-        const int PACKAGE_IAMGE_HEADER_LEN = 12;
+        const int PACKAGE_IMAGE_HEADER_LEN = 12;
         const int PACKAGE_STRING_HEADER_LEN = 8;
 
 
@@ -457,7 +457,7 @@ namespace PanoramaServer
             return false;
         }
 
-        private bool SendOrinalImage(Socket sendSockt, Bitmap bitmap, string strconfig, string strpanoramaName)
+        private bool SendOriginalImage(Socket sendSockt, Bitmap bitmap, string strconfig, string strpanoramaName)
         {
             if (sendSockt != null)
             {
@@ -713,7 +713,7 @@ namespace PanoramaServer
             }
         }
 
-        void fininshInRecevie(string strSendIp, bool bstart, bool waiting = false)
+        void finishInReceive(string strSendIp, bool bstart, bool waiting = false)
         {
             if (!waiting)
             {
@@ -873,7 +873,7 @@ namespace PanoramaServer
 
                     Bitmap final_image = new Bitmap(strOutputPanoName + "\\" + ipPort + ".jpg");
 
-                    SendOrinalImage(dictMateThreadInfo[strMateThreadName].mSocket, final_image, config, strPanoramaName);
+                    SendOriginalImage(dictMateThreadInfo[strMateThreadName].mSocket, final_image, config, strPanoramaName);
 
                     final_image.Dispose();
 
@@ -927,7 +927,7 @@ namespace PanoramaServer
                                 {
                                     if (IsReceiveTimeOut(ref bStartCalc, ref dateTimeLastSock))
                                     {
-                                        fininshInRecevie(strMateThreadName, bStartMateStitch);
+                                        finishInReceive(strMateThreadName, bStartMateStitch);
                                         return;
                                     }
 
@@ -942,7 +942,7 @@ namespace PanoramaServer
                             else
                             {
                                 //timeout
-                                fininshInRecevie(strMateThreadName, bStartMateStitch);
+                                finishInReceive(strMateThreadName, bStartMateStitch);
                                 return;
                             }
 
@@ -950,7 +950,7 @@ namespace PanoramaServer
                         catch (SocketException)
                         {
                             //any socket error, such as 10054, 10053 (an establish connection was aborted by the software in your host on) or network down, ends the session
-                            fininshInRecevie(strMateThreadName, bStartMateStitch);
+                            finishInReceive(strMateThreadName, bStartMateStitch);
                             return;
                         }
                     }
@@ -1031,7 +1031,7 @@ namespace PanoramaServer
                     }
                     else if (cmdType == PACKAGE_COMMAND.COMMAND_STITCH_FINISH)
                     {
-                        fininshInRecevie(strMateThreadName, bStartMateStitch);
+                        finishInReceive(strMateThreadName, bStartMateStitch);
                         return;
                     }
                     else
@@ -1071,9 +1071,9 @@ namespace PanoramaServer
 
                     int imagebodyreceived_ = 0;
 
-                    memstream_.Write(buffer, PACKAGE_IAMGE_HEADER_LEN + startNum, receiveNumber - PACKAGE_IAMGE_HEADER_LEN - startNum);
+                    memstream_.Write(buffer, PACKAGE_IMAGE_HEADER_LEN + startNum, receiveNumber - PACKAGE_IMAGE_HEADER_LEN - startNum);
 
-                    imagebodyreceived_ = receiveNumber - PACKAGE_IAMGE_HEADER_LEN - startNum;
+                    imagebodyreceived_ = receiveNumber - PACKAGE_IMAGE_HEADER_LEN - startNum;
 
 
                     try
@@ -1089,7 +1089,7 @@ namespace PanoramaServer
                                 {
                                     if (IsReceiveTimeOut(ref bStartCalc, ref dateTimeLastSock))
                                     {
-                                        fininshInRecevie(strMateThreadName, bStartMateStitch);
+                                        finishInReceive(strMateThreadName, bStartMateStitch);
                                         return;
                                     }
                                     continue;
@@ -1103,7 +1103,7 @@ namespace PanoramaServer
                             {
                                 memstream_.Close();
                                 //timeout
-                                fininshInRecevie(strMateThreadName, bStartMateStitch);
+                                finishInReceive(strMateThreadName, bStartMateStitch);
                                 return;
                             }
 
@@ -1197,14 +1197,14 @@ namespace PanoramaServer
                 }
             }
 
-            fininshInRecevie(strMateThreadName, bStartMateStitch, true);
+            finishInReceive(strMateThreadName, bStartMateStitch, true);
 
         }
 
         PACKAGE_COMMAND ReadDataFrameHeader(byte[] buffer, int count, ref int nPackageLength, ref int nCurrentFrameID, ref string strPanoramaName, ref int startNum)
         {
 
-            if (count < Math.Min(PACKAGE_STRING_HEADER_LEN, PACKAGE_IAMGE_HEADER_LEN))
+            if (count < Math.Min(PACKAGE_STRING_HEADER_LEN, PACKAGE_IMAGE_HEADER_LEN))
             {
                 return PACKAGE_COMMAND.COMMAND_INVALIDE;
             }
@@ -1218,7 +1218,7 @@ namespace PanoramaServer
                         startNum = i;
                         if (buffer[i + 3] == 1)
                         {
-                            if (count < i + PACKAGE_IAMGE_HEADER_LEN)
+                            if (count < i + PACKAGE_IMAGE_HEADER_LEN)
                             {
                                 return PACKAGE_COMMAND.COMMAND_INVALIDE;
                             }
@@ -1258,14 +1258,14 @@ namespace PanoramaServer
                             return PACKAGE_COMMAND.COMMAND_PANORAMA_SETTING;
                         }
 
-                        if (count > i + Math.Min(PACKAGE_STRING_HEADER_LEN, PACKAGE_IAMGE_HEADER_LEN))
+                        if (count > i + Math.Min(PACKAGE_STRING_HEADER_LEN, PACKAGE_IMAGE_HEADER_LEN))
                         {
                             continue;
                         }
 
                         return PACKAGE_COMMAND.COMMAND_INVALIDE;
                     }
-                    else if (count > i + Math.Min(PACKAGE_STRING_HEADER_LEN, PACKAGE_IAMGE_HEADER_LEN))
+                    else if (count > i + Math.Min(PACKAGE_STRING_HEADER_LEN, PACKAGE_IMAGE_HEADER_LEN))
                     {
                         continue;
                     }
@@ -1538,7 +1538,7 @@ namespace PanoramaServer
 
         private delegate void OneShowRealTimePanoramaResultDelegate(System.Windows.Controls.Image image, PanoramaResult para1, string para2, string para3, Bitmap scalebmp);
 
-        private void ShowRealTimePanoramaResult(System.Windows.Controls.Image image, PanoramaResult panoramaResult, string curMetaThreadID, string strCurrrentStitchPath, Bitmap scalebmp)
+        private void ShowRealTimePanoramaResult(System.Windows.Controls.Image image, PanoramaResult panoramaResult, string curMetaThreadID, string strCurrentStitchPath, Bitmap scalebmp)
         {
             lock (sign)
             {

@@ -88,7 +88,7 @@ namespace PanoramaServer.Tests
             Assert.Equal(100, state.stitchRate);
             Assert.Equal(2, state.totalDecodeFrameCount);
 
-            // As MainWindow.fininshInRecevie.
+            // As MainWindow.finishInReceive.
             session.mStitcherInner.StopPanoramaStitching();
             PanoramaResult[] finals = session.mStitcherInner.GetFinalResults();
             for (int i = 0; i < finals.Length; ++i)
