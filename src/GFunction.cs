@@ -240,10 +240,10 @@ namespace PanoramaServer
 			// Draws onto the bitmap passed in and returns that same instance.
 			using (Graphics g = Graphics.FromImage(bmp))
 			using (Brush brush = new SolidBrush(color))
-			using (Pen RedPen = new Pen(brush, LineWidth))
+			using (Pen pen = new Pen(brush, LineWidth))
 			using (Font font = new Font("Open Sans", 24, FontStyle.Bold, GraphicsUnit.Pixel, 0))
 			{
-				RedPen.DashStyle = ds;
+				pen.DashStyle = ds;
 
 				// Labels count only the regions actually drawn, starting at 1, in the same order as
 				// BarcodeID.
@@ -271,7 +271,7 @@ namespace PanoramaServer
 						}
 						pt[points.Length] = points[0];
 						pt[points.Length + 1] = points[1];
-						g.DrawLines(RedPen, pt);
+						g.DrawLines(pen, pt);
 
 						// Shifts the 24px label by half its size so it sits near the box centre. The
 						// centre uses integer division.

@@ -70,7 +70,7 @@ namespace PanoramaServer
 
         List<string> mClientIPStringList = new List<string>(); // 保存客户端的IP信息：ip_string + ":" + ip_port
 
-        Object sign = new Object(); // 访问mClientIPStringList 时需要锁
+        Object clientIPStringListLock = new Object(); // 访问mClientIPStringList 时需要锁
 
         int mCurrentSelectedClientIndex = 0; // 保存当前客户类表框选择的索引值，根据这个cstring获取对应的线程
         object dictMateThreadInfoLock = new object();
@@ -96,7 +96,7 @@ namespace PanoramaServer
             textBoxFPSNum.Text = "0";
         }
 
-        long lastid = -1;
+        long lastFileLength = -1;
         void mineresultCallback(ref PanoramaResult[] resultArray, IntPtr pUser)
         {
             string mateThreadId = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pUser);
@@ -250,7 +250,7 @@ namespace PanoramaServer
         private void clientListView_SelectionChanged(object sender, MouseButtonEventArgs e)
         {
             int tempindex = 0;
-            lock (sign)
+            lock (clientIPStringListLock)
             {
                 int nTempIndex = mCurrentSelectedClientIndex;
 
@@ -283,15 +283,15 @@ namespace PanoramaServer
                         dictMateThreadInfo[mClientIPStringList[tempindex]].mfps + ""
                         );
 
-                    string ipPort = "";
+                    string strIp = "";
                     int nLastFind = mClientIPStringList[tempindex].IndexOf(":");
 
                     if (nLastFind >= 0)
                     {
-                        ipPort = mClientIPStringList[tempindex].Substring(0, nLastFind);
+                        strIp = mClientIPStringList[tempindex].Substring(0, nLastFind);
                     }
 
-                    string imageFileName = dictMateThreadInfo[mClientIPStringList[tempindex]].mPanoramaPathName + ipPort + ".jpg";
+                    string imageFileName = dictMateThreadInfo[mClientIPStringList[tempindex]].mPanoramaPathName + strIp + ".jpg";
 
                     imagePanoram.Source = null;
 
@@ -594,7 +594,7 @@ namespace PanoramaServer
             }
             RefreshUI();
 
-            lock (sign)
+            lock (clientIPStringListLock)
             {
                 mCurrentSelectedClientIndex = 0;
                 mClientIPStringList.Clear();
@@ -639,7 +639,7 @@ namespace PanoramaServer
                         }
                     }
 
-                    lock (sign)
+                    lock (clientIPStringListLock)
                     {
                         mClientIPStringList.Add(strSendIp);
                         if (mClientIPStringList.Count == 1)
@@ -683,7 +683,7 @@ namespace PanoramaServer
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
-                        lock (sign)
+                        lock (clientIPStringListLock)
                         {
                             mClientIPStringList.Remove(strSendIp);
                         }
@@ -785,7 +785,7 @@ namespace PanoramaServer
             }
 
 
-            lock (sign)
+            lock (clientIPStringListLock)
             {
                 for (int i = 0; i < mClientIPStringList.Count; i++)
                 {
@@ -856,14 +856,14 @@ namespace PanoramaServer
                     return;
                 }
 
-                string ipPort = "";
+                string strIp = "";
                 int nLastFind = strMateThreadName.IndexOf(":");
 
                 if (nLastFind >= 0)
                 {
-                    ipPort = strMateThreadName.Substring(0, nLastFind);
+                    strIp = strMateThreadName.Substring(0, nLastFind);
                 }
-                if (File.Exists(strOutputPanoName + "\\" + ipPort + ".jpg"))
+                if (File.Exists(strOutputPanoName + "\\" + strIp + ".jpg"))
                 {
                     string config = "";
                     if (File.Exists(strOutputPanoName + "\\~config.json"))
@@ -871,7 +871,7 @@ namespace PanoramaServer
                         config = File.ReadAllText(strOutputPanoName + "\\~config.json");
                     }
 
-                    Bitmap final_image = new Bitmap(strOutputPanoName + "\\" + ipPort + ".jpg");
+                    Bitmap final_image = new Bitmap(strOutputPanoName + "\\" + strIp + ".jpg");
 
                     SendOriginalImage(dictMateThreadInfo[strMateThreadName].mSocket, final_image, config, strPanoramaName);
 
@@ -962,13 +962,13 @@ namespace PanoramaServer
                     int startNum = 0;
 
                     int panoHeaderLen = 0;
-                    int mCurrentFrameId = 0;
+                    int nCurrentFrameId = 0;
                     string strPanoramaName = "";
-                    PACKAGE_COMMAND cmdType = ReadDataFrameHeader(buffer, receiveNumber, ref panoHeaderLen, ref mCurrentFrameId, ref strPanoramaName, ref startNum);
+                    PACKAGE_COMMAND cmdType = ReadDataFrameHeader(buffer, receiveNumber, ref panoHeaderLen, ref nCurrentFrameId, ref strPanoramaName, ref startNum);
 
                     if (cmdType == PACKAGE_COMMAND.COMMAND_IAMGEDATA)
                     {
-                        dictMateThreadInfo[strMateThreadName].mCurrentFrameId = mCurrentFrameId;
+                        dictMateThreadInfo[strMateThreadName].mCurrentFrameId = nCurrentFrameId;
                     }
                     else if (cmdType == PACKAGE_COMMAND.COMMAND_PANORAMA_SETTING)
                     {
@@ -980,24 +980,24 @@ namespace PanoramaServer
                         try
                         {
                             int packageLength = panoHeaderLen - 3;
-                            System.IO.MemoryStream memstream = new System.IO.MemoryStream();
-                            int imagebodyreceived = 0;
-                            memstream.Write(buffer, PACKAGE_COMMAND_LEN + startNum, receiveNumber - PACKAGE_COMMAND_LEN - startNum);
-                            imagebodyreceived = receiveNumber - PACKAGE_COMMAND_LEN - startNum;
+                            System.IO.MemoryStream settingsstream = new System.IO.MemoryStream();
+                            int settingsbodyreceived = 0;
+                            settingsstream.Write(buffer, PACKAGE_COMMAND_LEN + startNum, receiveNumber - PACKAGE_COMMAND_LEN - startNum);
+                            settingsbodyreceived = receiveNumber - PACKAGE_COMMAND_LEN - startNum;
 
-                            while (imagebodyreceived < panoHeaderLen)
+                            while (settingsbodyreceived < panoHeaderLen)
                             {
                                 buffer = new byte[2048];
                                 receiveNumber = aSocket.Receive(buffer);
-                                memstream.Write(buffer, 0, receiveNumber);
-                                imagebodyreceived = imagebodyreceived + receiveNumber;
+                                settingsstream.Write(buffer, 0, receiveNumber);
+                                settingsbodyreceived = settingsbodyreceived + receiveNumber;
                             }
 
-                            memstream.Seek(0, System.IO.SeekOrigin.Begin);
+                            settingsstream.Seek(0, System.IO.SeekOrigin.Begin);
 
                             byte[] buff = new byte[packageLength];
-                            memstream.Read(buff, 0, packageLength);
-                            memstream.Close();
+                            settingsstream.Read(buff, 0, packageLength);
+                            settingsstream.Close();
                             string strSettings = Encoding.Default.GetString(buff);
                             string strErrorMsg;
 
@@ -1011,7 +1011,7 @@ namespace PanoramaServer
                             }
 
                             bSettingsReceived = true;
-                            oldbufferdatalen = imagebodyreceived - panoHeaderLen;
+                            oldbufferdatalen = settingsbodyreceived - panoHeaderLen;
 
                             if (oldbufferdatalen > 0)
                             {
@@ -1067,13 +1067,13 @@ namespace PanoramaServer
                         continue;
                     }
 
-                    System.IO.MemoryStream memstream_ = new System.IO.MemoryStream();
+                    System.IO.MemoryStream memstream = new System.IO.MemoryStream();
 
-                    int imagebodyreceived_ = 0;
+                    int imagebodyreceived = 0;
 
-                    memstream_.Write(buffer, PACKAGE_IMAGE_HEADER_LEN + startNum, receiveNumber - PACKAGE_IMAGE_HEADER_LEN - startNum);
+                    memstream.Write(buffer, PACKAGE_IMAGE_HEADER_LEN + startNum, receiveNumber - PACKAGE_IMAGE_HEADER_LEN - startNum);
 
-                    imagebodyreceived_ = receiveNumber - PACKAGE_IMAGE_HEADER_LEN - startNum;
+                    imagebodyreceived = receiveNumber - PACKAGE_IMAGE_HEADER_LEN - startNum;
 
 
                     try
@@ -1101,48 +1101,48 @@ namespace PanoramaServer
                             }
                             else
                             {
-                                memstream_.Close();
+                                memstream.Close();
                                 //timeout
                                 finishInReceive(strMateThreadName, bStartMateStitch);
                                 return;
                             }
 
-                            memstream_.Write(buffer, 0, receiveNumber);
+                            memstream.Write(buffer, 0, receiveNumber);
 
-                            imagebodyreceived_ = imagebodyreceived_ + receiveNumber;
+                            imagebodyreceived = imagebodyreceived + receiveNumber;
                         }
-                        while (imagebodyreceived_ < panoHeaderLen);
+                        while (imagebodyreceived < panoHeaderLen);
 
-                        memstream_.Flush();
-                        memstream_.Seek(panoHeaderLen - 3, System.IO.SeekOrigin.Begin);
+                        memstream.Flush();
+                        memstream.Seek(panoHeaderLen - 3, System.IO.SeekOrigin.Begin);
 
                         buffer = new byte[2048];
-                        memstream_.Read(buffer, 0, imagebodyreceived_ - panoHeaderLen + 3);
-                        memstream_.Seek(0, System.IO.SeekOrigin.Begin);
+                        memstream.Read(buffer, 0, imagebodyreceived - panoHeaderLen + 3);
+                        memstream.Seek(0, System.IO.SeekOrigin.Begin);
 
                         bool bEndOfMessage = buffer[0] == 'E' && buffer[1] == 'N' && buffer[2] == 'D';
 
                         if (bEndOfMessage)
                         {
                             byte[] tempbuf = new byte[2048];
-                            Buffer.BlockCopy(buffer, 3, tempbuf, 0, imagebodyreceived_ - panoHeaderLen);
+                            Buffer.BlockCopy(buffer, 3, tempbuf, 0, imagebodyreceived - panoHeaderLen);
                             buffer = tempbuf;
-                            oldbufferdatalen = imagebodyreceived_ - panoHeaderLen;
+                            oldbufferdatalen = imagebodyreceived - panoHeaderLen;
                         }
                         else
                         {
-                            oldbufferdatalen = imagebodyreceived_ - panoHeaderLen + 3;
+                            oldbufferdatalen = imagebodyreceived - panoHeaderLen + 3;
                         }
 
                         if (!bEndOfMessage)
                         {
-                            memstream_.Seek(0, System.IO.SeekOrigin.Begin);
-                            memstream_.Close();
+                            memstream.Seek(0, System.IO.SeekOrigin.Begin);
+                            memstream.Close();
                             continue;
                         }
 
-                        memstream_.Flush();
-                        memstream_.Seek(0, System.IO.SeekOrigin.Begin);
+                        memstream.Flush();
+                        memstream.Seek(0, System.IO.SeekOrigin.Begin);
 
                         try
                         {
@@ -1150,7 +1150,7 @@ namespace PanoramaServer
                             if (bSettingsReceived)
                             {
                                 dictMateThreadInfo[strMateThreadName].mCurrentSavedFrameId = dictMateThreadInfo[strMateThreadName].mCurrentFrameId;
-                                Bitmap bmp = new Bitmap(memstream_);
+                                Bitmap bmp = new Bitmap(memstream);
 
                                 Rectangle rt = new Rectangle(0, 0, bmp.Width, bmp.Height);
 
@@ -1173,8 +1173,8 @@ namespace PanoramaServer
 
                                 bmp.UnlockBits(bmpdata);
                                 bmp.Dispose();
-                                memstream_.Close();
-                                memstream_.Dispose();
+                                memstream.Close();
+                                memstream.Dispose();
                             }
 
                         }
@@ -1283,17 +1283,17 @@ namespace PanoramaServer
         }
 
 
-        string GetFileName(string ip)
+        string GetFileName(string strSendIp)
         {
-            string string_Ip_port = "";
-            int nLastFind = ip.IndexOf(":");
+            string strIp = "";
+            int nLastFind = strSendIp.IndexOf(":");
 
             if (nLastFind >= 0)
             {
-                string_Ip_port = ip.Substring(0, nLastFind);
+                strIp = strSendIp.Substring(0, nLastFind);
             }
 
-            return dictMateThreadInfo[ip].mPanoramaPathName + "\\" + string_Ip_port + ".jpg";
+            return dictMateThreadInfo[strSendIp].mPanoramaPathName + "\\" + strIp + ".jpg";
         }
 
 
@@ -1424,7 +1424,7 @@ namespace PanoramaServer
 
             object[] args = new object[] { dictMateThreadInfo[strMateThreadName].mAllFrames + "", dictMateThreadInfo[strMateThreadName].mStitchSuccessed + "", dictMateThreadInfo[strMateThreadName].mStitchedFps + "", dictMateThreadInfo[strMateThreadName].mDecodeCount + "", dictMateThreadInfo[strMateThreadName].mfps + "" };
 
-            lock (sign)
+            lock (clientIPStringListLock)
             {
                 if (mClientIPStringList.Count > 0 && mClientIPStringList[mCurrentSelectedClientIndex] == strMateThreadName)
                 {
@@ -1447,12 +1447,12 @@ namespace PanoramaServer
             {
                 FileInfo fileinfo = new FileInfo(strTempFile);
 
-                if (fileinfo.Length == lastid)
+                if (fileinfo.Length == lastFileLength)
                 {
                     Console.WriteLine("error");
                 }
 
-                lastid = fileinfo.Length;
+                lastFileLength = fileinfo.Length;
 
                 Console.WriteLine("decode size = " + fileinfo.Length + "   id = " + nCurrentImageID);
 
@@ -1521,7 +1521,7 @@ namespace PanoramaServer
 
             object[] args = new object[] { dictMateThreadInfo[strMateThreadName].mAllFrames + "", dictMateThreadInfo[strMateThreadName].mStitchSuccessed + "", dictMateThreadInfo[strMateThreadName].mStitchedFps + "", dictMateThreadInfo[strMateThreadName].mDecodeCount + "", dictMateThreadInfo[strMateThreadName].mfps + "" };
 
-            lock (sign)
+            lock (clientIPStringListLock)
             {
                 if (mClientIPStringList.Count > 0 && mClientIPStringList[mCurrentSelectedClientIndex] == strMateThreadName)
                 {
@@ -1540,7 +1540,7 @@ namespace PanoramaServer
 
         private void ShowRealTimePanoramaResult(System.Windows.Controls.Image image, PanoramaResult panoramaResult, string curMetaThreadID, string strCurrentStitchPath, Bitmap scalebmp)
         {
-            lock (sign)
+            lock (clientIPStringListLock)
             {
                 if (mClientIPStringList.Count == 0)
                 {
@@ -1574,7 +1574,7 @@ namespace PanoramaServer
             image.Source = GFunction.BitmapToBitmapImage(scalebmp);
             image.EndInit();
             bool bequal = false;
-            lock (sign)
+            lock (clientIPStringListLock)
             {
                 if (mClientIPStringList[mCurrentSelectedClientIndex].Equals(curMetaThreadID))
                 {
