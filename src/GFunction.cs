@@ -59,12 +59,10 @@ namespace PanoramaServer
 		/// </summary>
 		public static int bytesToInt(byte[] src, int offset)
 		{
-			int value;
-			value = (int)((src[offset] & 0xFF)
+			return (src[offset] & 0xFF)
 					| ((src[offset + 1] & 0xFF) << 8)
 					| ((src[offset + 2] & 0xFF) << 16)
-					| ((src[offset + 3] & 0xFF) << 24));
-			return value;
+					| ((src[offset + 3] & 0xFF) << 24);
 		}
 
 		public class ImageCell
@@ -211,8 +209,8 @@ namespace PanoramaServer
 		// 判断一个点是否在矩形内
 		public static bool isPointInRect(Point pt, Point[] points) // pt条码定位节点位置
 		{
-			double x = (double)pt.X;
-			double y = (double)pt.Y;
+			double x = pt.X;
+			double y = pt.Y;
 			Point m_pt1 = points[0];
 			Point m_pt2 = points[1];
 			Point m_pt3 = points[2];
@@ -302,8 +300,8 @@ namespace PanoramaServer
 			    xMax = Math.Max(xMax, points[i].X);
 			    yMax = Math.Max(yMax, points[i].Y);
 			}
-			// Integer division runs before the float cast, so xMin 3 and xMax 6 give 4, not 4.5.
-			return new PointF((float)((xMin + xMax) / 2), (float)((yMin + yMax) / 2));
+			// Integer division runs before the conversion to float, so xMin 3 and xMax 6 give 4, not 4.5.
+			return new PointF((xMin + xMax) / 2, (yMin + yMax) / 2);
 		}
 
 		public static Bitmap BitmapImageToBitmap(BitmapImage bitmapImage)
@@ -336,8 +334,8 @@ namespace PanoramaServer
 			{
 				return null;
 			}
-			double scaleWidth = (double)bitmap.Width * scale;
-			double scaleHeight = (double)bitmap.Height * scale;
+			double scaleWidth = bitmap.Width * scale;
+			double scaleHeight = bitmap.Height * scale;
 		
 			// Sizes are truncated, so width 101 at scale 0.5 becomes 50.
 			return new Bitmap(bitmap, (int)scaleWidth, (int)scaleHeight);

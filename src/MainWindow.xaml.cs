@@ -100,8 +100,7 @@ namespace PanoramaServer
         void mineresultCallback(ref PanoramaResult[] resultArray, IntPtr pUser)
         {
             string mateThreadId = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pUser);
-            long cksum = DateTime.Now.Ticks;
-            DateTime dtNow = new DateTime(cksum);
+            DateTime dtNow = DateTime.Now;
             string outputImageFile = dictMateThreadInfo[mateThreadId].mPanoramaPathName + "\\" + dtNow.Year + dtNow.Month.ToString("00") + dtNow.Day.ToString("00") + dtNow.Hour.ToString("00") + dtNow.Minute.ToString("00") + dtNow.Second.ToString("00") + dtNow.Millisecond.ToString("000") + ".jpg";
 
 
@@ -625,9 +624,7 @@ namespace PanoramaServer
             {
                 try
                 {
-                    Socket aSocket;
-
-                    aSocket = _sock.Accept();
+                    Socket aSocket = _sock.Accept();
 
                     string strSendIp = aSocket.RemoteEndPoint.ToString();
 
@@ -1234,7 +1231,7 @@ namespace PanoramaServer
                         else if (buffer[i + 3] == 0)
                         {
 
-                            int ntype = (int)buffer[i + 4];
+                            int ntype = buffer[i + 4];
                             switch (ntype)
                             {
                                 case (int)PACKAGE_COMMAND.COMMAND_STITCH_ORIGINAL:
