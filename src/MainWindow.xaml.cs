@@ -1834,7 +1834,7 @@ namespace PanoramaServer
             popupTimer = new Timer((state) =>
             {
                 popupTips.Dispatcher.BeginInvoke(new OneClosePopupDelegate(ClosePopup), popupTips);
-            }, null, 2000, -1);
+            }, null, 2000, Timeout.Infinite);
 
         }
 

@@ -316,7 +316,7 @@ namespace PanoramaServer
 
         }
 
-        public void Release( int timeout = -1)
+        public void Release( int timeout = Timeout.Infinite)
         {
             // Set before closing the socket so the worker sees the abort when its blocking socket
             // call fails and leaves its loop.
